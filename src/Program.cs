@@ -22,8 +22,8 @@ namespace SmProForword
             HED hED = JsonConvert.DeserializeObject<HED>(File.ReadAllText("work.ini"));
             
             // The file name is the start time as a Windows file time, so each run writes a new
-            // log. FileShare.ReadWrite lets the log be read while the tool is still running.
-            FileStream fworklog = new FileStream(hED.LogPath + "/" + DateTime.Now.ToFileTime().ToString() + ".log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            // log. FileShare.ReadWrite and buffer size 1 let the log be read while the tool is still running.
+            FileStream fworklog = new FileStream(hED.LogPath + "/" + DateTime.Now.ToFileTime().ToString() + ".log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
 
             NewConsoleNetSr sr = new NewConsoleNetSr();
 
@@ -52,7 +52,7 @@ namespace SmProForword
             smProForword.ThreadExceptionCatch += (object sender, ObjectEvent e) => {
 
                 // Task.Run hands the work to the thread pool, so the event source does not wait on
-                // console or file output. Several tasks can write to the same fworklog stream.
+                // console or file output. Several tasks can write to the same fworklog stream, one at a time.
                 Task.Run(() => {
                     // This cast assumes the event always carries this type. Any other ObjectEvent
                     // would throw InvalidCastException.
@@ -66,7 +66,7 @@ namespace SmProForword
                         + " : " + i.PassbyPort.ToString()
                         + " : Exception : " + i.Exception.ToString() + "\n");
 
-                    fworklog.Write(include, 0, include.Length);
+                    lock (fworklog) fworklog.Write(include, 0, include.Length);
 
                     return Task.CompletedTask;
                 });
@@ -87,7 +87,7 @@ namespace SmProForword
                         + " : " + i.PassbyPort.ToString()
                         + " : Local Connent " + i.LocalEndPoint.ToString() + "\n");
 
-                    fworklog.Write(include, 0, include.Length);
+                    lock (fworklog) fworklog.Write(include, 0, include.Length);
 
                     return Task.CompletedTask;
                 });
