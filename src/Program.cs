@@ -97,8 +97,8 @@ namespace SmProForword
             while(true)
             {
                 // ToLower makes the match case-insensitive, so "QUIT" and "Exit" also work. Any
-                // other input is ignored.
-                string con = Console.ReadLine().ToLower();
+                // other input is ignored. End of input counts as exit.
+                string con = Console.ReadLine()?.ToLower() ?? "exit";
 
                 if (con == "quit" || con == "exit")
                 {
