@@ -30,9 +30,7 @@ namespace SmProForword
             Console.WriteLine("Connent Server... [" + hED.IPAdress +"] - " + hED.Port.ToString());
             // IPAddress.Parse takes only a literal address, not a host name. Any other text throws
             // FormatException.
-            IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(hED.IPAdress), hED.Port);
-            
-            sr.IPBlind = endPoint;
+            sr.IPBlind = new IPEndPoint(IPAddress.Parse(hED.IPAdress), hED.Port);
 
             SendSmProForword smProForword = new SendSmProForword(sr);
             smProForword.SendListSleep = hED.SendSleep;
