@@ -19,28 +19,28 @@ namespace SmProForword
             Console.WriteLine("Read...");
             // work.ini holds JSON and is read from the current working directory, not from the
             // program's folder.
-            HED hED = JsonConvert.DeserializeObject<HED>(File.ReadAllText("work.ini"));
+            Settings settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText("work.ini"));
             
             // The file name is the start time as a Windows file time, so each run writes a new
             // log. FileShare.ReadWrite and buffer size 1 let the log be read while the tool is still running.
-            FileStream fworklog = new FileStream(hED.LogPath + "/" + DateTime.Now.ToFileTime().ToString() + ".log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            FileStream fworklog = new FileStream(settings.LogPath + "/" + DateTime.Now.ToFileTime().ToString() + ".log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
 
             NewConsoleNetSr sr = new NewConsoleNetSr();
 
-            Console.WriteLine("Connent Server... [" + hED.IPAdress +"] - " + hED.Port.ToString());
+            Console.WriteLine("Connent Server... [" + settings.IPAdress +"] - " + settings.Port.ToString());
             // IPAddress.Parse takes only a literal address, not a host name. Any other text throws
             // FormatException.
-            sr.IPBlind = new IPEndPoint(IPAddress.Parse(hED.IPAdress), hED.Port);
+            sr.IPBlind = new IPEndPoint(IPAddress.Parse(settings.IPAdress), settings.Port);
 
             SendSmProForword smProForword = new SendSmProForword(sr);
-            smProForword.SendListSleep = hED.SendSleep;
-            smProForword.Connent(hED.CAIConnent, hED.Index);
+            smProForword.SendListSleep = settings.SendSleep;
+            smProForword.Connent(settings.CAIConnent, settings.Index);
             
-            foreach (IPE forwordHED in hED.ForwordPort)
+            foreach (ForwordEntry forword in settings.ForwordPort)
             {
-                Console.WriteLine("Add Forword " + forwordHED.LocalPort.ToString() + " => " + hED.IPAdress + ":"+ forwordHED.RemotePort.ToString() + " Pass " + forwordHED.PassbyPort.ToString() + "Free Byte " + forwordHED.ReTitleGet);
-                smProForword.AddSmProForword(forwordHED.ForwordIPAdress, forwordHED.LocalPort, forwordHED.RemotePort, forwordHED.PassbyPort, forwordHED.ReTitleGet);
-                Console.WriteLine("Add Done " + forwordHED.LocalPort.ToString());
+                Console.WriteLine("Add Forword " + forword.LocalPort.ToString() + " => " + settings.IPAdress + ":"+ forword.RemotePort.ToString() + " Pass " + forword.PassbyPort.ToString() + "Free Byte " + forword.ReTitleGet);
+                smProForword.AddSmProForword(forword.ForwordIPAdress, forword.LocalPort, forword.RemotePort, forword.PassbyPort, forword.ReTitleGet);
+                Console.WriteLine("Add Done " + forword.LocalPort.ToString());
             }
 
             Console.WriteLine("=== Log Print ===");
@@ -111,7 +111,7 @@ namespace SmProForword
     /// <summary>
     /// Settings read from work.ini. Property names must match the JSON keys.
     /// </summary>
-    class HED
+    class Settings
     { 
         public string IPAdress { get; set; }
         public int Port { get; set; }
@@ -119,14 +119,14 @@ namespace SmProForword
         public string Index { get; set; }
         public string LogPath { get; set; }
         public int SendSleep { get; set; }
-        public IPE [] ForwordPort { get; set; }
+        public ForwordEntry [] ForwordPort { get; set; }
 
     }
 
     /// <summary>
     /// One forward entry from ForwordPort, passed to AddSmProForword as it stands.
     /// </summary>
-    class IPE {
+    class ForwordEntry {
         public string ForwordIPAdress { get; set; }
         public int LocalPort { get; set; }
         public int RemotePort { get; set; }
