@@ -60,11 +60,11 @@ namespace SmProForword
                         + " : " + i.PassbyPort.ToString()
                         + " : Exception : " + i.Exception.ToString());
 
-                    byte[] include = Encoding.Default.GetBytes( DateTime.Now.ToString()  
+                    byte[] logLine = Encoding.Default.GetBytes( DateTime.Now.ToString()  
                         + " : " + i.PassbyPort.ToString()
                         + " : Exception : " + i.Exception.ToString() + "\n");
 
-                    lock (fworklog) fworklog.Write(include, 0, include.Length);
+                    lock (fworklog) fworklog.Write(logLine, 0, logLine.Length);
 
                     return Task.CompletedTask;
                 });
@@ -81,11 +81,11 @@ namespace SmProForword
                         + " : " + i.PassbyPort.ToString()
                         + " : Local Connent " + i.LocalEndPoint.ToString());
 
-                    byte[] include = Encoding.Default.GetBytes(DateTime.Now.ToString()
+                    byte[] logLine = Encoding.Default.GetBytes(DateTime.Now.ToString()
                         + " : " + i.PassbyPort.ToString()
                         + " : Local Connent " + i.LocalEndPoint.ToString() + "\n");
 
-                    lock (fworklog) fworklog.Write(include, 0, include.Length);
+                    lock (fworklog) fworklog.Write(logLine, 0, logLine.Length);
 
                     return Task.CompletedTask;
                 });
